@@ -122,21 +122,22 @@ namespace FlashMaster {
             }
             // The commands go straight onto the elevated command line, so no
             // intermediate file exists that could change before the launch.
-            Process process=new Process();
-            process.StartInfo.FileName=Path.Combine(Environment.SystemDirectory,"cmd.exe");
-            // The whole batch is wrapped in one extra pair of quotes; with /s, cmd strips only
-            // that outer pair, so the quoted installer paths and device names inside survive
-            // intact.
-            process.StartInfo.Arguments="/d /s /c \""+string.Join(" & ",batch)+"\"";
-            // The runas verb works only with shell execution, and it is what raises the single UAC
-            // prompt for the whole batch.
-            process.StartInfo.UseShellExecute=true;
-            process.StartInfo.Verb="runas";
-            process.StartInfo.WindowStyle=ProcessWindowStyle.Hidden;
-            process.Start();
-            // The call blocks until cmd exits, so a rescan after it returns sees the result of
-            // every installer in the batch.
-            process.WaitForExit();
+            using(Process process=new Process()) {
+                process.StartInfo.FileName=Path.Combine(Environment.SystemDirectory,"cmd.exe");
+                // The whole batch is wrapped in one extra pair of quotes; with /s, cmd strips only
+                // that outer pair, so the quoted installer paths and device names inside survive
+                // intact.
+                process.StartInfo.Arguments="/d /s /c \""+string.Join(" & ",batch)+"\"";
+                // The runas verb works only with shell execution, and it is what raises the single
+                // UAC prompt for the whole batch.
+                process.StartInfo.UseShellExecute=true;
+                process.StartInfo.Verb="runas";
+                process.StartInfo.WindowStyle=ProcessWindowStyle.Hidden;
+                process.Start();
+                // The call blocks until cmd exits, so a rescan after it returns sees the result of
+                // every installer in the batch.
+                process.WaitForExit();
+            }
         }
         private static List<Need> BuildNeeds(string startupPath) {
             List<Need> needs=new List<Need>();
@@ -350,6 +351,8 @@ namespace FlashMaster {
                             }
                         }
                         catch(UnauthorizedAccessException) {
+                        }
+                        catch(SecurityException) {
                         }
                     }
                 }
