@@ -363,15 +363,15 @@ namespace FlashMaster {
             return false;
         }
         private static bool KeyIsNewEnough(RegistryKey key,Need need) {
-            object value=key.GetValue("DriverDate");
-            object version=key.GetValue("DriverVersion");
+            object driverDate=key.GetValue("DriverDate");
+            object driverVersion=key.GetValue("DriverVersion");
             DateTime date;
             // Without a readable date the install cannot be ranked, so it is treated as too old
             // rather than as covered.
-            if(!TryParseDate((value==null) ? "":value.ToString(),out date)) {
+            if(!TryParseDate((driverDate==null) ? "":driverDate.ToString(),out date)) {
                 return false;
             }
-            int[] parsedVersion=ParseVersion((version==null)?"":version.ToString());
+            int[] parsedVersion=ParseVersion((driverVersion==null)?"":driverVersion.ToString());
             return IsNewEnough(date,parsedVersion,need.MinDate,need.MinVersion);
         }
         private static List<PublishedInf> LoadPublishedInfs() {
