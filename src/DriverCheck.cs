@@ -230,7 +230,7 @@ namespace FlashMaster {
                     return true;
                 }
                 // An INF whose DriverVer line failed to parse keeps DateTime.MinValue and an empty
-                // version, so it can satisfy a real minimum only by failing this comparison.
+                // version, so it fails this comparison against any real minimum.
                 if(IsNewEnough(inf.Date,inf.Version,need.MinDate,need.MinVersion)) {
                     return true;
                 }
